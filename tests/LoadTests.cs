@@ -26,10 +26,10 @@ public class LoadTests : GameTest
         Assert.Equal(declared, applied);
         Assert.Equal(23, Harmony.GetAllPatchedMethods().Count());
 
-        // One frame runs the plug-in's Update (the search box gets its x) and OnGUI (the angle).
+        // The frames run the plug-in's Update (the search box gets its x) and OnGUI (the angle).
         Player p = Builder();
         Hud.instance.m_pieceSelectionWindow.SetActive(true);
-        Host.Frame();
+        Host.Run(0.5f); // past the clear filter's half-second wait, whatever ran before
         p.m_inputWheel = 1;
         Host.Frame();
         Assert.Contains("11.25°", Host.Labels);
