@@ -80,7 +80,7 @@ namespace StandIn
             heat.layer = LayerMask.NameToLayer("character_trigger");
             var sphere = heat.AddComponent<SphereCollider>();
             sphere.isTrigger = true;
-            sphere.radius = 3f;
+            sphere.radius = 2.5f;
             heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
             pieces.Add(pit);
 
