@@ -71,12 +71,14 @@ public class ZNetView : MonoBehaviour
 {
     /// Set while the game makes objects that are not saved, such as the placement ghost.
     public static bool m_forceDisableInit;
+    /// The peer whose RPC runs now: what it makes is its own (0: this client).
+    private static long s_maker;
     private ZDO m_zdo;
 
     private void Awake()
     {
         if (m_forceDisableInit) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(ZNet.GetUID());
+        m_zdo = ZDOMan.instance.CreateNewZDO(s_maker != 0 ? s_maker : ZNet.GetUID());
     }
 
     public bool IsValid() => m_zdo != null && ZDOMan.instance.GetZDO(m_zdo.m_uid) == m_zdo;
@@ -87,14 +89,19 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] parameters) => HandleRPC(ZNet.GetUID(), method, parameters);
 
     /// An RPC that arrives from the peer with id sender: the method of that name on this object's
-    /// components, called with the sender first.
+    /// components, called with the sender first, run by the object's owner.
     public void HandleRPC(long sender, string method, params object[] parameters)
     {
         if (!IsValid()) return;
         foreach (MonoBehaviour c in GetComponents<MonoBehaviour>())
         {
             MethodInfo m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (m != null) { m.Invoke(c, new object[] { sender }.Concat(parameters).ToArray()); return; }
+            if (m == null) continue;
+            long was = s_maker;
+            s_maker = m_zdo.GetOwner();
+            try { m.Invoke(c, new object[] { sender }.Concat(parameters).ToArray()); }
+            finally { s_maker = was; }
+            return;
         }
     }
 
