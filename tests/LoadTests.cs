@@ -29,7 +29,7 @@ public class LoadTests : GameTest
         // One frame runs the plug-in's Update (the search box gets its x) and OnGUI (the angle).
         Player p = Builder();
         Hud.instance.m_pieceSelectionWindow.SetActive(true);
-        Host.Frame();
+        Host.Run(0.5f); // the search boxes are looked at twice a second
         p.m_inputWheel = 1;
         Host.Frame();
         Assert.Contains("11.25°", Host.Labels);
