@@ -21,10 +21,12 @@ public class LoadTests : GameTest
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
             .Count(m => m.IsDefined(typeof(HarmonyPrefix)) || m.IsDefined(typeof(HarmonyPostfix)) || m.IsDefined(typeof(HarmonyFinalizer))
                         || m.Name is "Prefix" or "Postfix");
-        var infos = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).ToList();
+        // This game's methods: another test runs a second copy of the game.
+        var patched = Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType.Assembly == typeof(Player).Assembly).ToList();
+        var infos = patched.Select(Harmony.GetPatchInfo).ToList();
         int applied = infos.Sum(i => new[] { i.Prefixes, i.Postfixes, i.Finalizers }.Sum(l => l.Count(p => p.owner == BuildTweaks.Plugin.GUID)));
         Assert.Equal(declared, applied);
-        Assert.Equal(23, Harmony.GetAllPatchedMethods().Count());
+        Assert.Equal(23, patched.Count);
 
         // The frames run the plug-in's Update (the search box gets its x) and OnGUI (the angle).
         Player p = Builder();
