@@ -29,7 +29,8 @@ public class LoadTests : GameTest
         // One frame runs the plug-in's Update (the search box gets its x) and OnGUI (the angle).
         Player p = Builder();
         Hud.instance.m_pieceSelectionWindow.SetActive(true);
-        Host.Frame();
+        // The filter boxes are looked at twice a second, so at least one pass sees the menu open.
+        Host.Run(0.6f);
         p.m_inputWheel = 1;
         Host.Frame();
         Assert.Contains("11.25°", Host.Labels);
