@@ -22,7 +22,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -50,7 +49,7 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin LoadPlugin(Type type)
         {
             BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
-            var info = new PluginInfo { Metadata = meta };
+            var info = new PluginInfo();
             PluginInfos[meta.GUID] = info;
             info.Instance = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type);
             return info.Instance;

@@ -53,9 +53,10 @@ public class Piece : MonoBehaviour
     public string FreeBuildKey() => "NoBuildCost";
 
     /// Drops the recoverable resources where the piece stood, a third (at least one) for a piece no
-    /// player built, or the destroyed-loot prefab for a piece that has one.
+    /// player built, or the destroyed-loot prefab for a piece that has one; nothing where it was free.
     public void DropResources(HitData hitData = null)
     {
+        if (ZoneSystem.instance.GetGlobalKey(FreeBuildKey())) return;
         Vector3 at = transform.position + Vector3.up * 0.5f;
         if (m_destroyedLootPrefab != null)
         {
@@ -185,7 +186,7 @@ public class Fireplace : MonoBehaviour
 
 public class EffectArea : MonoBehaviour
 {
-    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2 }
+    [Flags] public enum Type { None = 0, Heat = 1 }
 
     public Type m_type;
     public bool m_playerOnly;

@@ -89,7 +89,7 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
 
-    public enum RequirementMode { CanBuild, IsKnown }
+    public enum RequirementMode { CanBuild }
     private enum PlacementStatus { Valid, NoBuildZone, PrivateZone }
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();

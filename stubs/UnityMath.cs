@@ -138,8 +138,6 @@ namespace UnityEngine
         private float[] M => _m ??= new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
         public float this[int r, int c] { get => M[r * 4 + c]; set => M[r * 4 + c] = value; }
 
-        public static Matrix4x4 identity => new Matrix4x4();
-
         public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
         {
             var m = new Matrix4x4();

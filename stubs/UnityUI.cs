@@ -35,7 +35,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor;
+        public Color highlightedColor, pressedColor;
     }
 
     public class Button : MonoBehaviour

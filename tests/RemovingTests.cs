@@ -142,6 +142,17 @@ public class RemovingTests : GameTest
     }
 
     [Fact]
+    public void RemovalsInAFreeBuildWorldAreLeftToTheGame()
+    {
+        Player p = Builder();
+        ZoneSystem.instance.SetGlobalKey("NoBuildCost");
+        Remove(p, World.Place("wood_wall", At));
+        ZoneSystem.instance.RemoveGlobalKey("NoBuildCost");
+        Host.Run(0.5f);
+        Assert.Equal(0, Count(p, "$item_wood") + Ground("$item_wood")); // the game gives nothing back
+    }
+
+    [Fact]
     public void WithTheSettingOffTheGameDropsTheMaterials()
     {
         Player p = Builder();
