@@ -21,8 +21,7 @@ public class LoadTests : GameTest
             .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
             .Count(m => m.IsDefined(typeof(HarmonyPrefix)) || m.IsDefined(typeof(HarmonyPostfix)) || m.IsDefined(typeof(HarmonyFinalizer))
                         || m.Name is "Prefix" or "Postfix");
-        // This game's methods: another test runs a second copy of the game.
-        var patched = Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType.Assembly == typeof(Player).Assembly).ToList();
+        var patched = Harmony.GetAllPatchedMethods().ToList();
         var infos = patched.Select(Harmony.GetPatchInfo).ToList();
         int applied = infos.Sum(i => new[] { i.Prefixes, i.Postfixes, i.Finalizers }.Sum(l => l.Count(p => p.owner == BuildTweaks.Plugin.GUID)));
         Assert.Equal(declared, applied);

@@ -115,6 +115,7 @@ public class RepairLadderTests : GameTest
     {
         GameObject ladder = Ladder();
         Player p = World.SpawnPlayer(new Vector3(0, 0, -2));
+        Host.Run(0.3f); // ladders nearby are looked for five times a second
         List<Vector3> path = Walk(p, false, 25);
         Assert.True(Ignored(p, ladder));
         path.AddRange(Walk(p, false, 15));
@@ -152,7 +153,7 @@ public class RepairLadderTests : GameTest
         var cases = new (float x, float y, float z, bool on)[]
         {
             (0, 0, -0.7f, false), (0.85f, 0, 0.3f, false), (0, 0, 1.1f, false), (0, 1.5f, 0, false),
-            (0, 0, -0.6f, true), (0, 0, 1.1f, false), (0.75f, 0, 0.3f, true), (0, 0, 5, false), (0, 1f, 0, true),
+            (0, 0, -0.6f, true), (0, 0, 1.1f, false), (0.75f, 0, 0.3f, true), (0, 1f, 0, true), (0, 0, 5, false),
         };
         foreach (var c in cases)
         {
@@ -168,6 +169,7 @@ public class RepairLadderTests : GameTest
     {
         GameObject ladder = Ladder();
         Player p = World.SpawnPlayer(new Vector3(0, 0, -1));
+        Host.Run(0.3f);
         Walk(p, false, 6);
         Assert.True(Ignored(p, ladder));
         Set("10 - Ladders", "SmoothLadders", false);
