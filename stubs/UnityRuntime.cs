@@ -102,12 +102,14 @@ namespace UnityEngine
         internal virtual Bounds Box() => new Bounds(transform.position, Vector3.zero);
 
         /// The world box around the eight corners of a local box.
-        internal Bounds Around(Vector3 centre, Vector3 size)
+        internal Bounds Around(Vector3 centre, Vector3 size) => Corners(p => transform.TransformPoint(centre + p), size * 0.5f);
+
+        /// The box around the eight corners ±half, each put in place.
+        internal static Bounds Corners(Func<Vector3, Vector3> place, Vector3 half)
         {
-            var b = new Bounds(transform.TransformPoint(centre), Vector3.zero);
+            var b = new Bounds(place(Vector3.zero), Vector3.zero);
             for (int i = 0; i < 8; i++)
-                b.Encapsulate(transform.TransformPoint(centre + Vector3.Scale(size * 0.5f,
-                    new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                b.Encapsulate(place(Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
             return b;
         }
 
@@ -196,10 +198,7 @@ namespace UnityEngine
         /// Every enabled collider on a layer of the mask whose world box meets the turned box.
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask)
         {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * Vector3.Scale(halfExtents,
-                    new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+            Bounds box = Collider.Corners(p => center + orientation * p, halfExtents);
             int n = 0;
             foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
                 if (n < results.Length && c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && c.bounds.Intersects(box))
