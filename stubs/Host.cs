@@ -70,8 +70,9 @@ namespace StandIn
             int terrain = LayerMask.NameToLayer("terrain");
             foreach (Collider c in colliders)
             {
+                if (c == null || c.isTrigger || c.gameObject.layer != terrain) continue;
                 Bounds b = c.bounds;
-                if (c == null || c.isTrigger || c.gameObject.layer != terrain || p.x < b.min.x || p.x > b.max.x || p.z < b.min.z || p.z > b.max.z) continue;
+                if (p.x < b.min.x || p.x > b.max.x || p.z < b.min.z || p.z > b.max.z) continue;
                 if (p.y < b.max.y) { p.y = b.max.y; v.y = Mathf.Max(v.y, 0f); }
             }
             body.linearVelocity = v;
