@@ -346,18 +346,18 @@ namespace BuildTweaks
                 drops.Add(drop);
                 counts.Add(n);
             }
-            // Every material is checked before any is added. If one does not fit, the game drops
-            // them all, so nothing is both added and dropped.
+            // Every material is added before any is announced. If one does not fit, those added are
+            // taken back and the game drops them all, so nothing is both added and dropped.
             for (int i = 0; i < drops.Count; i++)
-                if (!inv.CanAddItem(drops[i], counts[i]))
+                if (!inv.AddItem(drops[i], counts[i]))
                 {
+                    for (int j = 0; j < i; j++) inv.RemoveItem(drops[j].GetComponent<ItemDrop>().m_itemData.m_shared.m_name, counts[j]);
                     Plugin.Debug("[remove] inventory full, dropping materials of " + __instance.name);
                     return true;
                 }
 
             for (int i = 0; i < drops.Count; i++)
             {
-                inv.AddItem(drops[i], counts[i]);
                 var it = drops[i].GetComponent<ItemDrop>();
                 if (it != null) player.Message(MessageHud.MessageType.Center, "$msg_added " + it.m_itemData.m_shared.m_name, counts[i], it.m_itemData.GetIcon());
                 Plugin.Debug("[remove] to inventory (direct): " + drops[i].name + " x" + counts[i]);

@@ -109,6 +109,12 @@ public class RemovingTests : GameTest
         Assert.Equal(5, Count(p, "$item_stone"));
         Assert.Equal(1450, Count(p, "$item_wood"));
         Assert.Equal(0, Ground("$item_wood") + Ground("$item_stone"));
+        p.GetInventory().RemoveItem("$item_stone", 5);
+        p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50); // one free slot: stone or wood, not both
+        Remove(p, World.Place("fire_pit", At));
+        Assert.Equal(1500, Count(p, "$item_wood") + Count(p, "$item_stone"));
+        Assert.Equal(7, Ground("$item_wood") + Ground("$item_stone"));
+        Assert.DoesNotContain(MessageHud.m_shown, m => m.StartsWith("$msg_added"));
     }
 
     [Fact]
