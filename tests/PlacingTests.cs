@@ -56,6 +56,9 @@ public class PlacingTests : GameTest
         Set("2 - Snapping", "SnapDistance", 0f);
         Host.Frame();
         Near(p.m_aimPoint, Ghost(p));
+        p.m_aimPoint = new Vector3(2.43f, 0, 0);  // within the game's own 0.5 m
+        Host.Frame();
+        Near(new Vector3(2, 0, 0), Ghost(p));
     }
 
     [Fact]
