@@ -1,6 +1,6 @@
 // Stand-in for the BepInEx mod loader (BepInEx, BepInEx.Configuration, BepInEx.Logging,
 // BepInEx.Bootstrap): loads a plug-in as the loader does, gives it a log and a config file of
-// entries that hold their default until set.
+// entries that hold their default until set, each kept within the range it was bound with.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -80,13 +80,18 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public abstract class AcceptableValueBase { }
+    public abstract class AcceptableValueBase
+    {
+        public abstract object Clamp(object value);
+    }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; }
         public T MaxValue { get; }
         public AcceptableValueRange(T min, T max) { MinValue = min; MaxValue = max; }
+        public override object Clamp(object value) =>
+            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
     }
 
     public class ConfigDescription
@@ -108,8 +113,17 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T> : ConfigEntryBase
     {
-        public ConfigEntry(T defaultValue) { DefaultValue = defaultValue; Value = defaultValue; }
-        public T Value { get; set; }
+        private readonly AcceptableValueBase _acceptable;
+        private T _value;
+        public ConfigEntry(T defaultValue, AcceptableValueBase acceptable)
+        {
+            _acceptable = acceptable;
+            DefaultValue = defaultValue;
+            Value = defaultValue;
+        }
+
+        /// Kept within the range it was bound with, as the loader keeps it.
+        public T Value { get => _value; set => _value = _acceptable == null ? value : (T)_acceptable.Clamp(value); }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
@@ -126,7 +140,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             if (_entries.TryGetValue((section, key), out ConfigEntryBase e)) return (ConfigEntry<T>)e;
-            var entry = new ConfigEntry<T>(defaultValue);
+            var entry = new ConfigEntry<T>(defaultValue, description.AcceptableValues);
             _entries[(section, key)] = entry;
             return entry;
         }

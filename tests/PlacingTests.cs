@@ -138,7 +138,7 @@ public class PlacingTests : GameTest
     [Fact]
     public void NudgeIgnoresCtrlRepeatsWhenHeldStopsAt3mAndResetsForAnotherPiece()
     {
-        Set("7 - Nudge", "NudgeStep", 0.5f);
+        Set("7 - Nudge", "NudgeStep", 5f);            // kept at the setting's most, 0.5
         Player p = Turn();
         Host.Hold(KeyCode.LeftControl, KeyCode.UpArrow);
         Host.Frame();
