@@ -86,7 +86,7 @@ public class WearNTear : MonoBehaviour
     public Vector3 m_comOffset;
     private bool m_forceCorrectCOMCalculation;
     private ZNetView m_nview;
-    private readonly Collider[] m_hits = new Collider[1];
+    private readonly Collider[] m_hits = new Collider[16];
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
@@ -139,11 +139,34 @@ public class WearNTear : MonoBehaviour
     private float GetSupport()
     {
         GetMaterialProperties(out float max, out _, out _, out _);
-        int terrain = LayerMask.GetMask("terrain");
+        return Touching("terrain").Count > 0 ? max : m_nview.GetZDO().GetFloat(ZDOVars.s_support, 0f);
+    }
+
+    /// Each frame the owner works out the support off the ground: the best that a touching built piece
+    /// gives, less what this material loses per metre sideways and straight down between the two.
+    private void Update()
+    {
+        if (!m_nview.IsOwner()) return;
+        GetMaterialProperties(out float max, out _, out float sideways, out float down);
+        float best = 0f;
+        foreach (WearNTear other in Touching("piece").Select(c => c.GetComponentInParent<WearNTear>()).Distinct())
+        {
+            if (other == null || other == this || !other.m_supports || !other.m_nview.IsValid()) continue;
+            Vector3 d = other.GetCOM() - GetCOM();
+            float loss = new Vector3(d.x, 0f, d.z).magnitude * sideways + Mathf.Abs(d.y) * down;
+            best = Mathf.Max(best, other.GetSupport() * (1f - loss));
+        }
+        m_nview.GetZDO().Set(ZDOVars.s_support, Mathf.Min(best, max));
+    }
+
+    /// The colliders on that layer that this piece's solid colliders touch.
+    private List<Collider> Touching(string layer)
+    {
+        var touched = new List<Collider>();
         foreach (Collider c in GetComponentsInChildren<Collider>())
-            if (!c.isTrigger && Physics.OverlapBoxNonAlloc(c.bounds.center, c.bounds.extents + Vector3.one * 0.05f, m_hits, Quaternion.identity, terrain) > 0)
-                return max;
-        return m_nview.GetZDO().GetFloat(ZDOVars.s_support, 0f);
+            if (!c.isTrigger)
+                touched.AddRange(m_hits.Take(Physics.OverlapBoxNonAlloc(c.bounds.center, c.bounds.extents + Vector3.one * 0.05f, m_hits, Quaternion.identity, LayerMask.GetMask(layer))));
+        return touched;
     }
 }
 

@@ -29,13 +29,6 @@ public class BuildMenuTests : GameTest
         c.GetInventory().AddItem(World.Prefab("Wood"), wood);
     }
 
-    static GameObject Floating(float support)
-    {
-        GameObject wall = World.Place("wood_wall", new Vector3(0, 3, 0));
-        wall.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_support, support);
-        return wall;
-    }
-
     static List<string> NewTab(BuildUi ui)
     {
         ui.GetComponent<TabHandler>().SetActiveTab(4);
@@ -110,13 +103,13 @@ public class BuildMenuTests : GameTest
     public void SupportColourFollowsTheNeighboursSupport()
     {
         Player p = Builder();
-        GameObject below = Floating(100f); // gives 79 of the wall's 100: full green
-        Assert.Equal("RGBA(0.450, 0.900, 0.450, 1.000)", Tint(p, new Vector3(0, 5, 0)).ToString());
-        below.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_support, 20f);
-        Color weak = Tint(p, new Vector3(0, 5, 0));
+        World.Place("wood_wall", Vector3.zero);
+        for (int x = 0; x <= 8; x += 2) World.Place("wood_wall", new Vector3(x, 2, 0)); // a stack of two, then a beam
+        Assert.Equal("RGBA(0.450, 0.900, 0.450, 1.000)", Tint(p, new Vector3(0, 4, 0)).ToString()); // third on the stack
+        Color weak = Tint(p, new Vector3(10, 2, 0)); // the beam's end holds 19 of 100
         Assert.True(weak.r > weak.g && weak.b < 0.1f);
-        below.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_support, 12f); // 9.5, under the 10 it needs
-        Assert.Equal(Wine, Tint(p, new Vector3(0, 5, 0)).ToString());
+        World.Place("wood_wall", new Vector3(10, 2, 0));
+        Assert.Equal(Wine, Tint(p, new Vector3(12, 2, 0)).ToString()); // 9.2, under the 10 it needs
     }
 
     [Fact]
