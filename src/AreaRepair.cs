@@ -54,6 +54,8 @@ internal static class AreaRepair
                 Hud.instance.StaminaBarEmptyFlash();
                 break;
             }
+            // A tool worn out by the repairs so far ends the pass too.
+            if (toolItem.m_shared.m_useDurability && toolItem.m_durability <= 0f) break;
             if (!Allowed(__instance, piece)) continue;
             // A piece is counted and charged only when its Repair succeeds.
             if (!status.Repair()) continue;

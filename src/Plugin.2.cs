@@ -199,10 +199,11 @@ namespace BuildTweaks
             // One that doesn't fit, and everything drops as usual.
             for (int i = 0; i < items.Count; i++)
             {
-                // Every item is checked before any is added, so the inventory never receives only
-                // part of the materials.
-                if (!inventory.CanAddItem(items[i], amounts[i]))
+                // Every item is added before any is announced; if one does not fit, those added are
+                // taken back, so the inventory never keeps only part of the materials.
+                if (!inventory.AddItem(items[i], amounts[i]))
                 {
+                    for (int j = 0; j < i; j++) inventory.RemoveItem(items[j].GetComponent<ItemDrop>().m_itemData.m_shared.m_name, amounts[j]);
                     Plugin.Debug("[remove] inventory full, dropping materials of " + __instance.name);
                     return true;
                 }
@@ -210,7 +211,6 @@ namespace BuildTweaks
 
             for (int i = 0; i < items.Count; i++)
             {
-                inventory.AddItem(items[i], amounts[i]);
                 var drop = items[i].GetComponent<ItemDrop>();
                 if (drop != null)
                     player.Message(MessageHud.MessageType.TopLeft, "$msg_added " + drop.m_itemData.m_shared.m_name,
