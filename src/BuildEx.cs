@@ -438,7 +438,7 @@ namespace BuildTweaks
             // The owned result is cached for 0.5 s per piece.
             if (piece == _lastPiece && Time.time < _nextCheck) return _lastOwned;
             _lastPiece = piece;
-            _nextCheck = Time.time + 0.5f;
+            _nextCheck = Time.time + CheckEvery;
             _lastOwned = false;
 
             StationExtension ext = piece.GetComponent<StationExtension>();
@@ -462,5 +462,5 @@ namespace BuildTweaks
                 + station.transform.position.ToString("0") + ": " + (_lastOwned ? "already there" : "not there yet"));
             return _lastOwned;
         }
-    };
+    }
 }
