@@ -63,9 +63,9 @@ namespace BuildTweaks
             if (Convert.ToInt32(Status.GetValue(__instance)) != 0) return;
 
             Piece piece = __instance.GetSelectedPiece();
-            WearNTear nearby = piece != null ? piece.GetComponent<WearNTear>() : null;
+            WearNTear wnt = piece != null ? piece.GetComponent<WearNTear>() : null;
             // Pieces without WearNTear, or with m_noSupportWear off, are not tinted.
-            if (nearby == null || !nearby.m_noSupportWear) return;
+            if (wnt == null || !wnt.m_noSupportWear) return;
 
             Transform tr = g.transform;
             bool moved = g != _ghost || tr.position != _pos || tr.rotation != _rot;
@@ -85,7 +85,7 @@ namespace BuildTweaks
 
                 float max;
                 float min;
-                float support = Compute(g, nearby, out max, out min);
+                float support = Compute(g, wnt, out max, out min);
                 _color = ColorFor(support, max, min);
 
                 // Logs at most once a second, and only when the text has changed.

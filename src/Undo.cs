@@ -196,8 +196,8 @@ internal static class Undo
   private static void TakeDown(Player p, Action a)
   {
     // Null when the piece isn't loaded near the player.
-    var prefab = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(a.Zdo) : null;
-    if (prefab == null)
+    var found = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(a.Zdo) : null;
+    if (found == null)
     {
       // far away, but the save still has it: leave it in the history, the next key press gets there
       if (ZDOMan.instance != null && ZDOMan.instance.GetZDO(a.Zdo) != null)
@@ -205,16 +205,16 @@ internal static class Undo
       Gone(p, a, "no longer exists");
       return;
     }
-    var piece = prefab.GetComponent<Piece>();
-    var wnt = prefab.GetComponent<WearNTear>();
-    var nview = prefab.GetComponent<ZNetView>();
+    var piece = found.GetComponent<Piece>();
+    var wnt = found.GetComponent<WearNTear>();
+    var nview = found.GetComponent<ZNetView>();
     // The save id may now resolve to something else, or to a piece that can no longer be removed.
     // Such entries are dropped rather than retried.
-    if (piece == null || wnt == null || nview == null || !nview.IsValid() || Utils.GetPrefabName(prefab) != a.Prefab)
+    if (piece == null || wnt == null || nview == null || !nview.IsValid() || Utils.GetPrefabName(found) != a.Prefab)
     { Gone(p, a, "is not the same piece"); return; }
     if (!piece.m_canBeRemoved) { Gone(p, a, "can't be removed"); return; }
 
-    var pos = prefab.transform.position;
+    var pos = found.transform.position;
     if (Location.IsInsideNoBuildLocation(pos)) { p.Message(MessageHud.MessageType.Center, "$msg_nobuildzone"); return; }
     if (!PrivateArea.CheckAccess(pos, 0f, true)) { p.Message(MessageHud.MessageType.Center, "$msg_privatezone"); return; }
     // the player's own check shows its message when it says no
@@ -222,12 +222,12 @@ internal static class Undo
     if (!piece.CanBeRemoved()) { p.Message(MessageHud.MessageType.Center, "$msg_cantremovenow"); return; }
 
     var name = Localization.instance.Localize(piece.m_name);
-    var rot = prefab.transform.rotation;
+    var rot = found.transform.rotation;
     _busy = true;
     Removing._inRemove = true;
     try
     {
-      prefab.GetComponent<IRemoved>()?.OnRemoved();
+      found.GetComponent<IRemoved>()?.OnRemoved();
       wnt.Remove(false);
     }
     finally { Removing._inRemove = false; _busy = false; }
