@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace BuildTweaks;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace BuildTweaks;
 
